@@ -20,6 +20,7 @@ namespace Intel.DAL.MasterFrame
     {
         IServiceRegistry _serviceRegistry;
         IEventBroker _eventBroker;
+        Dictionary<EventProxyKey, object> _proxies = new Dictionary<EventProxyKey, object>();
 
         internal MasterFrameProxyInProcAdapter(IMasterFrameServer mfs)
         {
@@ -105,7 +106,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload> (Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEvent<TEventTopic>().Subscribe(handler);
+            _eventBroker.GetEvent<TEventTopic>().Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), false));
         }
 
         /// <summary>
@@ -117,7 +118,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload, TDiscriminator> (Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Subscribe(handler);
+            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), false));
         }
         /// <summary>
         /// Subscribe to an event.
@@ -128,7 +129,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload, TDiscriminator> (Action<TPayload> handler, TDiscriminator discriminator) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Subscribe(handler);
+            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), false));
         }
 
         /// <summary>
@@ -140,7 +141,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload>(Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEvent<TEventTopic>().Unsubscribe(handler);
+            _eventBroker.GetEvent<TEventTopic>().Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), true));
         }
 
         /// <summary>
@@ -152,7 +153,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload, TDiscriminator>(Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Unsubscribe(handler);
+            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), true));
         }
 
         /// <summary>
@@ -164,7 +165,32 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload, TDiscriminator>(Action<TPayload> handler, TDiscriminator discriminator) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Unsubscribe(handler);
+            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), true));
+        }
+
+        /// <summary>
+        /// Handlers reach their topic through an EventProxy, one a key, so that events take the
+        /// EventProxy thread pool when "UseClientThreadPoolOnEvent" turns it on. With remove, the
+        /// proxy is dropped and its Publish returned for unsubscribing.
+        /// </summary>
+        private Action<TPayload> EventProxyFor<TPayload>(Action<TPayload> handler, EventProxyKey eventKey, bool remove)
+        {
+            lock (_proxies)
+            {
+                object proxy;
+                if (!_proxies.TryGetValue(eventKey, out proxy))
+                {
+                    EventProxy<TPayload> newProxy = new EventProxy<TPayload>();
+                    newProxy.Subscribe(handler);
+                    proxy = newProxy;
+                    _proxies.Add(eventKey, proxy);
+                }
+                if (remove)
+                {
+                    _proxies.Remove(eventKey);
+                }
+                return ((EventProxy<TPayload>)proxy).Publish;
+            }
         }
 
         #endregion

@@ -195,6 +195,68 @@ namespace Intel.DAL.MasterFrame.Tests
             Assert.Equal(Path.Combine(hostFolder, "HostOnly.dll"), Assembly.Load("HostOnly").Location);
         }
 
+        [Fact]
+        public void HostsTheMasterFrameInProcess()
+        {
+            Process self = Process.GetCurrentProcess();
+            string connString = "ipc://mfinproc" + self.Id + "/MasterFrameServer";
+            string registration = Path.Combine(_fixture.Root, "inproc");
+            HostFixture.Register(registration, _fixture.HostExecutable, connString);
+            Environment.SetEnvironmentVariable("MASTERFRAME_REGISTERED_LOCATION", registration);
+            // The other tests' connection belongs to another registration's host.
+            FieldInfo cachedMasterFrame = typeof(MasterFrame).GetField("_mf", BindingFlags.NonPublic | BindingFlags.Static);
+            cachedMasterFrame.SetValue(null, null);
+            try
+            {
+                IMasterFrame mf;
+                string procName;
+                int procId;
+                Assert.True(MasterFrame.TryGetInProcMasterFrame(out mf, out procName, out procId));
+                Assert.Equal(self.Id, procId);
+                Assert.Equal(self.ProcessName, procName);
+                Assert.True(MasterFrame.IsMasterFrameInProcess);
+                Assert.IsType<MasterFrameProxyInProcAdapter>(mf);
+                Assert.Equal(Path.Combine(Path.GetDirectoryName(_fixture.HostExecutable), "Intel.DAL.MasterFrame.Impl.dll"),
+                    MasterFrameProxyInProcAdapter.ResolveAssemblyPath("Intel.DAL.MasterFrame.Impl, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null"));
+                AssertServices(mf);
+                AssertEvents(mf);
+                IMasterFrame again;
+                Assert.True(MasterFrame.TryGetInProcMasterFrame(out again, out procName, out procId));
+                Assert.Same(mf, again);
+                Assert.Equal(self.Id, procId);
+
+                // Other processes reach this one as their host.
+                string output = Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterFrame.Example.exe") + " relayed", registration, 0);
+                Assert.Contains("relayed", output);
+                Assert.DoesNotContain("MasterFrame hosted", output);
+                output = Run(_fixture.HostExecutable, registration, 1);
+                Assert.Contains(string.Format("'{0}' pid {1}", self.ProcessName, self.Id), output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MASTERFRAME_REGISTERED_LOCATION", _fixture.Registration);
+                AppDomain.CurrentDomain.AssemblyResolve -= MasterFrameProxyInProcAdapter.AssemblyResolve;
+                MasterFrame.MasterFrameServer = null;
+                cachedMasterFrame.SetValue(null, null);
+            }
+        }
+
+        static string Run(string commandLine, string registration, int exitCode)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", commandLine);
+            startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.RedirectStandardError = true;
+            startInfo.EnvironmentVariables["MASTERFRAME_REGISTERED_LOCATION"] = registration;
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(exitCode == process.ExitCode, output);
+                return output;
+            }
+        }
+
         internal static void AssertServices(IMasterFrame mf)
         {
             IServiceRegistry registry = mf.GetService<IServiceRegistry>();

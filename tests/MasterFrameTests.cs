@@ -10,7 +10,6 @@ using System.Reflection.Emit;
 using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using Intel.Composite.Interface;
-using Intel.DAL.MasterFrame.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -83,14 +83,9 @@ namespace Intel.DAL.MasterFrame.Tests
 
         public List<string> HostOutput()
         {
-            return HostOutput(_hostOutput);
-        }
-
-        static List<string> HostOutput(List<string> output)
-        {
-            lock (output)
+            lock (_hostOutput)
             {
-                return new List<string>(output);
+                return new List<string>(_hostOutput);
             }
         }
 

@@ -186,19 +186,34 @@ namespace Intel.DAL.MasterFrame
 
             try
             {
-                // True means the mutex was acquired within 100 ms. An abandoned mutex throws and
-                // leaves the flag false, so that case also returns false.
+                // True means the mutex was acquired within 100 ms.
                 mutexTimedout = _iAmUp.WaitOne(100);
             }
             catch (AbandonedMutexException)
             {
+                // Its last owner ended without releasing it; this thread owns it now.
+                mutexTimedout = true;
             }
 
             if (!mutexTimedout)
+            {
+                _iAmUp.Close();
                 return false;
+            }
 
 
-            started = _mfStarter.StartNewMasterFrameServer(mfType);
+            try
+            {
+                started = _mfStarter.StartNewMasterFrameServer(mfType);
+            }
+            finally
+            {
+                if (!started)
+                {
+                    _iAmUp.ReleaseMutex();
+                    _iAmUp.Close();
+                }
+            }
 
             if (started)
             {

@@ -207,6 +207,10 @@ namespace Intel.DAL.MasterFrame.Tests
             cachedMasterFrame.SetValue(null, null);
             try
             {
+                // A host that ended while holding the host mutex leaves it abandoned.
+                Thread lastHost = new Thread(() => new Mutex(false, "MutexMasterFrameHostApplicationIsUp").WaitOne());
+                lastHost.Start();
+                lastHost.Join();
                 IMasterFrame mf;
                 string procName;
                 int procId;

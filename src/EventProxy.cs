@@ -24,20 +24,21 @@ namespace Intel.DAL.MasterFrame
 
         public void Publish(TPayload payload)
         {
-            if (_eventTopic != null)
+            Action<TPayload> eventTopic = _eventTopic;
+            if (eventTopic != null)
             {
                 // When the pool is enabled, handlers run on a pool thread and Publish returns
                 // before they finish, so callers must not rely on delivery having happened.
                 if (EventProxyThreadPool.Enabled)
                 {
                     // Queue work item and return
-                    EventProxyThreadPool.EventThreadPool.QueueWorkItem<TPayload>(_eventTopic, payload);
+                    EventProxyThreadPool.EventThreadPool.QueueWorkItem<TPayload>(eventTopic, payload);
                 }
                 else
                 {
                     // Runs every handler on the calling thread, in subscription order; an
                     // exception from one handler stops the rest and reaches the publisher.
-                    _eventTopic(payload);
+                    eventTopic(payload);
                 }
             }
         }

@@ -106,7 +106,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload> (Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEvent<TEventTopic>().Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), false));
+            RelayThroughEventProxy(_eventBroker.GetEvent<TEventTopic>(), handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), false);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload, TDiscriminator> (Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), false));
+            RelayThroughEventProxy(_eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>(), handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), false);
         }
         /// <summary>
         /// Subscribe to an event.
@@ -129,7 +129,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to subscribe to the event.</param>
         public void Subscribe<TEventTopic, TPayload, TDiscriminator> (Action<TPayload> handler, TDiscriminator discriminator) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Subscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), false));
+            RelayThroughEventProxy(_eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator), handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), false);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload>(Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEvent<TEventTopic>().Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), true));
+            RelayThroughEventProxy(_eventBroker.GetEvent<TEventTopic>(), handler, new EventProxyKey(typeof(TEventTopic), handler.Target, handler.Method), true);
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload, TDiscriminator>(Action<TPayload> handler) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>().Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), true));
+            RelayThroughEventProxy(_eventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>(), handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), handler.Target, handler.Method), true);
         }
 
         /// <summary>
@@ -165,31 +165,34 @@ namespace Intel.DAL.MasterFrame
         /// <param name="handler">The handler to unsubscribe.</param>
         public void Unsubscribe<TEventTopic, TPayload, TDiscriminator>(Action<TPayload> handler, TDiscriminator discriminator) where TEventTopic : CompositeEvent<TPayload>
         {
-            _eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator).Unsubscribe(EventProxyFor(handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), true));
+            RelayThroughEventProxy(_eventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator), handler, new EventProxyKey(typeof(TEventTopic), typeof(TDiscriminator), discriminator, handler.Target, handler.Method), true);
         }
 
         /// <summary>
         /// Handlers reach their topic through an EventProxy, one a key, so that events take the
-        /// EventProxy thread pool when "UseClientThreadPoolOnEvent" turns it on. With remove, the
-        /// proxy is dropped and its Publish returned for unsubscribing.
+        /// EventProxy thread pool when "UseClientThreadPoolOnEvent" turns it on. A key already
+        /// subscribed, or not subscribed when removing, changes nothing.
         /// </summary>
-        private Action<TPayload> EventProxyFor<TPayload>(Action<TPayload> handler, EventProxyKey eventKey, bool remove)
+        private void RelayThroughEventProxy<TPayload>(CompositeEvent<TPayload> topic, Action<TPayload> handler, EventProxyKey eventKey, bool remove)
         {
             lock (_proxies)
             {
                 object proxy;
-                if (!_proxies.TryGetValue(eventKey, out proxy))
+                if (_proxies.TryGetValue(eventKey, out proxy))
+                {
+                    if (remove)
+                    {
+                        _proxies.Remove(eventKey);
+                        topic.Unsubscribe(((EventProxy<TPayload>)proxy).Publish);
+                    }
+                }
+                else if (!remove)
                 {
                     EventProxy<TPayload> newProxy = new EventProxy<TPayload>();
                     newProxy.Subscribe(handler);
-                    proxy = newProxy;
-                    _proxies.Add(eventKey, proxy);
+                    _proxies.Add(eventKey, newProxy);
+                    topic.Subscribe(newProxy.Publish);
                 }
-                if (remove)
-                {
-                    _proxies.Remove(eventKey);
-                }
-                return ((EventProxy<TPayload>)proxy).Publish;
             }
         }
 

@@ -357,8 +357,7 @@ namespace Intel.DAL.MasterFrame
 
         /// <summary>
         /// Only the first handler registered under a key is subscribed and stored. A duplicate key
-        /// still gets a new, unstored proxy with no handler, and the caller subscribes that proxy
-        /// to the remote event.
+        /// gets null, and the caller subscribes nothing to the remote event.
         /// </summary>
         private EventProxy<TPayload> CreateEventProxy<TPayload>(Action<TPayload> handler, EventProxyKey eventKey)
         {
@@ -369,15 +368,18 @@ namespace Intel.DAL.MasterFrame
                 {
                     _proxies.Add(eventKey, newProxy);
                     newProxy.Subscribe(handler);
+                    return newProxy;
                 }
             }
-            return newProxy;
+            return null;
         }
 
         private void SubscribeEventProxy<TEventTopic, TPayload>(Action<TPayload> handler, EventProxyKey eventKey)
             where TEventTopic : CompositeEvent<TPayload>
         {
             EventProxy<TPayload> proxy = CreateEventProxy(handler, eventKey);
+            if (proxy == null)
+                return;
             TEventTopic remoteEvent = EventBroker.GetEvent<TEventTopic>();
             // The remote topic calls back into the local proxy, which relays to the client
             // handler; the proxy keeps the topic it is subscribed to.
@@ -389,6 +391,8 @@ namespace Intel.DAL.MasterFrame
             where TEventTopic : CompositeEvent<TPayload>
         {
             EventProxy<TPayload> proxy = CreateEventProxy(handler, eventKey);
+            if (proxy == null)
+                return;
             TEventTopic remoteEvent = EventBroker.GetEventByDiscriminator<TEventTopic, TDiscriminator>();
             remoteEvent.Subscribe(proxy.Publish, true);
             proxy.RemoteEventTopic = remoteEvent;
@@ -398,6 +402,8 @@ namespace Intel.DAL.MasterFrame
             where TEventTopic : CompositeEvent<TPayload>
         {
             EventProxy<TPayload> proxy = CreateEventProxy(handler, eventKey);
+            if (proxy == null)
+                return;
             TEventTopic remoteEvent = EventBroker.GetEventByDiscriminatorInstance<TEventTopic, TDiscriminator>(discriminator);
             remoteEvent.Subscribe(proxy.Publish, true);
             proxy.RemoteEventTopic = remoteEvent;

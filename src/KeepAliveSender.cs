@@ -142,8 +142,8 @@ namespace Intel.DAL.MasterFrame
             catch (Exception ex)
             {
                 // Failures are only logged at debug level, so a dead host never stops the sender
-                // loop; the exception text is passed but the format has no slot for it.
-                _logger.DebugFormat("KeepAliveSenderThread: failed to call KeepAlive on ServerId {0}, pid={1}", svrId, id, ex.Message);
+                // loop.
+                _logger.DebugFormat("KeepAliveSenderThread: failed to call KeepAlive on ServerId {0}, pid={1}: {2}", svrId, id, ex.Message);
             }
         }
 

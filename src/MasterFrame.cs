@@ -11,7 +11,7 @@ namespace Intel.DAL.MasterFrame
     /// <summary>
     /// This class is responsible for finding the right master frame process, starting the master frame if needed
     /// and returns the right "IMasterFrame" object:
-    ///     * Out of proc communication "MasterFrameProxy" object in the general case
+    ///     * Out of proc communication "MasterFrameProxyOutOfProc" object in the general case
     ///     * In proc communication "MasterFrameProxyInProcAdapter" in the case that our process hosts the MasterFrame
     /// </summary>
     public class MasterFrame : IMasterFrame, IDisposable
@@ -182,20 +182,20 @@ namespace Intel.DAL.MasterFrame
             _iAmUp = new Mutex(false, "MutexMasterFrameHostApplicationIsUp");
 
 
-            bool mutexTimedout = false;
+            bool mutexAcquired = false;
 
             try
             {
                 // True means the mutex was acquired within 100 ms.
-                mutexTimedout = _iAmUp.WaitOne(100);
+                mutexAcquired = _iAmUp.WaitOne(100);
             }
             catch (AbandonedMutexException)
             {
                 // Its last owner ended without releasing it; this thread owns it now.
-                mutexTimedout = true;
+                mutexAcquired = true;
             }
 
-            if (!mutexTimedout)
+            if (!mutexAcquired)
             {
                 _iAmUp.Close();
                 return false;
@@ -220,17 +220,17 @@ namespace Intel.DAL.MasterFrame
                 // publish the master frame services
 
 
-                string mfSectionName;
+                string mfObjectUri;
 
                 using (SharedInfo mfInfoInstance = new SharedInfo(false))
                 {
-                    mfSectionName = mfInfoInstance.MasterFrameClientConnectionString;
+                    mfObjectUri = mfInfoInstance.MasterFrameClientConnectionString;
                 }
 
-                mfSectionName = mfSectionName.Substring(mfSectionName.LastIndexOf('/') + 1);
+                mfObjectUri = mfObjectUri.Substring(mfObjectUri.LastIndexOf('/') + 1);
 
                 MarshalByRefObject server = (MarshalByRefObject)Activator.CreateInstance(mfType);
-                RemotingServices.SetObjectUriForMarshal(server, mfSectionName);
+                RemotingServices.SetObjectUriForMarshal(server, mfObjectUri);
                 // The server is published through remoting before GetMasterFrame is called, so
                 // other processes can connect to it.
                 RemotingServices.Marshal(server);

@@ -8,7 +8,7 @@ using Intel.Composite.Interface;
 namespace Intel.DAL.MasterFrame
 {
     /// <summary>
-    /// A simple "stub" class to mimic the IMasterFrame interface that really connects to the MasterFrameProxy class.
+    /// A simple "stub" class to mimic the IMasterFrame interface that really connects to the MasterFrameProxyOutOfProc class.
     /// This "stub" works in the case that one is not interested in the whole multi ApplicationFramework model, but in just one MasterFrame instance
     /// and that this ApplicationFramework instance should host the MasterFrame.
     /// 

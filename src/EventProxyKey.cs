@@ -10,8 +10,8 @@ namespace Intel.DAL.MasterFrame
     internal struct EventProxyKey
     {
         Type _eventTopic;
-        Type _discriminatoryType;
-        object _discriminatoryElement;
+        Type _discriminatorType;
+        object _discriminatorInstance;
         object _handlerTarget;
         MethodInfo _handlerMethod;
 
@@ -26,26 +26,26 @@ namespace Intel.DAL.MasterFrame
         }
 
         /// <summary>
-        /// Key for a topic filtered by discriminator type only; the discriminator element stays
+        /// Key for a topic filtered by discriminator type only; the discriminator instance stays
         /// null.
         /// </summary>
         public EventProxyKey(Type eventTopic,
-            Type discriminatoryType,
+            Type discriminatorType,
             object handlerTarget,
             MethodInfo handlerMethod)
-            : this(eventTopic, discriminatoryType, null, handlerTarget, handlerMethod)
+            : this(eventTopic, discriminatorType, null, handlerTarget, handlerMethod)
         {
         }
 
         public EventProxyKey(Type eventTopic,
-            Type discriminatoryType,
-            object discriminatoryElement,
+            Type discriminatorType,
+            object discriminatorInstance,
             object handlerTarget,
             MethodInfo handlerMethod)
         {
             _eventTopic = eventTopic;
-            _discriminatoryType = discriminatoryType;
-            _discriminatoryElement = discriminatoryElement;
+            _discriminatorType = discriminatorType;
+            _discriminatorInstance = discriminatorInstance;
             _handlerTarget = handlerTarget;
             _handlerMethod = handlerMethod;
         }

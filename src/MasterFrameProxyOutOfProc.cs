@@ -165,7 +165,6 @@ namespace Intel.DAL.MasterFrame
         /// </summary>
         IMasterFrameServer GetSpecificMasterFrameServer(string connString)
         {
-            string moreInfo = string.Empty;
             IMasterFrameServer serverTemp = null;
 
             IServiceRegistry testConn = null;
@@ -193,7 +192,7 @@ namespace Intel.DAL.MasterFrame
             if (!_channelConfigured)
             {
                 string transportProtocol = "ipc";
-                string frndlyName;
+                string channelName;
                 string mfClientConnStr;
                 using (SharedInfo sharedInfo = new SharedInfo(true))
                 {
@@ -212,7 +211,7 @@ namespace Intel.DAL.MasterFrame
                         string portStr = mfClientConnStr.Split(':')[2].Split('/')[0];
                         int portInt = Convert.ToInt32(portStr) + 1;
                         portStr = portInt.ToString();
-                        frndlyName = "localhost:" + portStr;
+                        channelName = "localhost:" + portStr;
                     }
                     catch (Exception)
                     {
@@ -221,20 +220,20 @@ namespace Intel.DAL.MasterFrame
                 }
                 else if ("ipc".Equals(transportProtocol))
                 {
-                    frndlyName = AppDomain.CurrentDomain.FriendlyName;
+                    channelName = AppDomain.CurrentDomain.FriendlyName;
                     // Only the text before the first '.' is kept, so "App.exe" gives the prefix
                     // "App"; a name with no '.' is used whole.
-                    int idx = frndlyName.IndexOf('.');
+                    int idx = channelName.IndexOf('.');
                     if (idx < 0)
                     {
-                        idx = frndlyName.Length;
+                        idx = channelName.Length;
                     }
-                    string appNamePrefix = frndlyName.Substring(0, idx);
+                    string appNamePrefix = channelName.Substring(0, idx);
                     // Appending the current ticks to the app-name prefix gives each ipc client
                     // channel its own name, so two processes with the same app domain name do not
                     // collide.
                     string timeStampNow = DateTime.Now.Ticks.ToString();
-                    frndlyName = appNamePrefix + timeStampNow;
+                    channelName = appNamePrefix + timeStampNow;
                 }
                 else
                 {
@@ -245,7 +244,7 @@ namespace Intel.DAL.MasterFrame
                 // in the app domain.
                 try
                 {
-                    RemotingConfigUtility.ConfigureClient(transportProtocol, frndlyName);
+                    RemotingConfigUtility.ConfigureClient(transportProtocol, channelName);
                     _channelConfigured = true;
                 }
                 //ignore this for the second channel registration

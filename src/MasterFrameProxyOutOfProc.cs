@@ -169,7 +169,7 @@ namespace Intel.DAL.MasterFrame
 
             IServiceRegistry testConn = null;
 
-            serverTemp = (IMasterFrameServer)Activator.GetObject(typeof(IMasterFrame), connString);
+            serverTemp = (IMasterFrameServer)Activator.GetObject(typeof(IMasterFrameServer), connString);
 
             if (serverTemp != null)
             {

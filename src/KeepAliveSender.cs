@@ -6,7 +6,7 @@ using log4net;
 namespace Intel.DAL.MasterFrame
 {
     /// <summary>
-    /// If defualt value of period is 0 - no KeepAlive messages will be sent. Otherwise - the messages are sent every HeartBeatValue mSec.
+    /// If defualt value of period is 0 - no KeepAlive messages will be sent. Otherwise - the messages are sent every HeartBeatPeriod mSec.
     /// </summary>
     public class KeepAliveSender
     {
